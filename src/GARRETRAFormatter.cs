@@ -48,7 +48,8 @@ namespace GARRETRA.UV.IMVA.Formats
         }
 
         /// <summary>
-        /// The explicit offsets lay these structs out to match native memory, with 4-byte pointers.
+        /// The explicit offsets lay these structs out to match native memory; WZ_FMTPAR's are for
+        /// 8-byte pointers.
         /// Pointers and ints at the same offset are unions, so only one member of each pair holds a
         /// meaningful value at a time.
         /// </summary>
@@ -83,15 +84,15 @@ namespace GARRETRA.UV.IMVA.Formats
             /// </summary>
             [FieldOffset(8)]
             public unsafe byte* from_uloc;
-            [FieldOffset(12)]
+            [FieldOffset(16)]
             public int fromw;
-            [FieldOffset(16)]
-            public unsafe double* to_floc;
-            [FieldOffset(16)]
-            public unsafe byte* to_uloc;
-            [FieldOffset(20)]
-            public int tow;
             [FieldOffset(24)]
+            public unsafe double* to_floc;
+            [FieldOffset(24)]
+            public unsafe byte* to_uloc;
+            [FieldOffset(32)]
+            public int tow;
+            [FieldOffset(36)]
             public int retw;
         }
 
