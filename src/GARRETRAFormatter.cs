@@ -155,10 +155,10 @@ namespace GARRETRA.UV.IMVA.Formats
             else
                 fr = _fmtDict[lFormat];
 
-            if (fr.code == null)
+            if (fr.code == null || sValue == null)
             {
-                // An unknown format shows the data as its string cast with trailing blanks
-                // removed, and keeps null as null.
+                // An unknown format, or a null value, shows the data as its string cast with
+                // trailing blanks removed, and keeps null as null.
                 string sData = (string)data;
                 return sData == null ? null : sData.TrimEnd();
             }
@@ -280,10 +280,9 @@ namespace GARRETRA.UV.IMVA.Formats
             }
             string buf = System.Text.Encoding.Default.GetString(dest);
             // The native output is NUL-terminated inside a buffer of fwmax bytes; the text stops
-            // at the first NUL. If the NUL is at index 0 the whole buffer is kept and TrimEnd
-            // handles it.
+            // at the first NUL, so a NUL at index 0 gives empty text.
             int len = buf.IndexOf('\0');
-            if (len > 0)
+            if (len >= 0)
             {
                 buf = buf.Substring(0, len);
             }

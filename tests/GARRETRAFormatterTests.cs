@@ -46,6 +46,7 @@ namespace GARRETRA.UV.IMVA.Formats.Tests
         {
             Assert.Equal("abc", Character("abcdef", "$", 3));
             Assert.Equal("abcdefgh", Character("abcdefghij", null, 0));
+            Assert.Null(Character(null, "$", 3));
         }
 
         [Fact]
