@@ -185,7 +185,7 @@ namespace GARRETRA.UV.IMVA.Formats
             {
                 fp.to_uloc = pdest;
                 fp.from_uloc = psource;
-                result = (int)xffmt(&fp, fr.code);
+                result = xffmt(&fp, fr.code);
             }
             // xffmt reports failure in the low bit of its return value, so the other bits are
             // ignored here; a failed format throws rather than returning a partial buffer.
@@ -272,7 +272,7 @@ namespace GARRETRA.UV.IMVA.Formats
                 // value is a local on the stack, so its address stays valid without pinning for
                 // the whole native call.
                 fp.from_floc = &value;
-                result = (int)xffmt(&fp, fr.code);
+                result = xffmt(&fp, fr.code);
             }
             if ((result & 1) == 1) // LSB is 1, then "Did not format"
             {
