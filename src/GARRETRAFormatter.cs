@@ -257,9 +257,8 @@ namespace GARRETRA.UV.IMVA.Formats
             WZ_FMTPAR fp = new WZ_FMTPAR();
             fp.w = ((w != 0) ? w : fr.attrs.fwdef);
             fp.d = d;
-            // A double is eight bytes; fromw gives the width of the value that from_floc points
-            // at.
-            fp.fromw = 8;
+            // fromw gives the width of the value that from_floc points at.
+            fp.fromw = sizeof(double);
 
             int fwmax = fr.attrs.fwmax;
             byte[] dest = new byte[fwmax];
