@@ -173,10 +173,8 @@ namespace GARRETRA.UV.IMVA.Formats
             byte[] dest = new byte[fwmax];
             fp.tow = fwmax;
 
-            fp.fromw = sValue.Length;
-            // fromw is overwritten with the encoded byte count because the native side reads
-            // bytes, and the length in the default code page can differ from the string's
-            // character count.
+            // fromw is the encoded byte count because the native side reads bytes, and the
+            // length in the default code page can differ from the string's character count.
             byte[] source = Encoding.Default.GetBytes(sValue);
             fp.fromw = source.Length;
 
