@@ -248,8 +248,7 @@ namespace GARRETRA.UV.IMVA.Formats
             }
             if (fr.code == null)
             {
-                var lfmt = string.Format("{0}", data);
-                return (lfmt ?? "").TrimEnd();
+                return string.Format("{0}", data).TrimEnd();
             }
             // setup fmt parameters
             WZ_FMTPAR fp = new WZ_FMTPAR();
