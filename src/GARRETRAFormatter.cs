@@ -282,7 +282,7 @@ namespace GARRETRA.UV.IMVA.Formats
             {
                 buf = buf.Substring(0, len);
             }
-            return (buf ?? "").TrimEnd();
+            return buf.TrimEnd();
         }
 
         private static unsafe FORMATREC loadGARRETRAFormat(string aFormat)
